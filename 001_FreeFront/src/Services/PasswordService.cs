@@ -1,0 +1,143 @@
+using Microsoft.AspNetCore.Identity;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+
+namespace FreeFront.Services;
+
+/// <summary>
+/// Сервис работы с паролями.
+/// </summary>
+public static class PasswordService
+{
+    /// <summary>
+    /// Генерация случайного пароля.
+    /// </summary>
+    /// <param name="opts"></param>
+    /// <returns></returns>
+    public static string GenerateRandomPassword(PasswordOptions opts = null)
+    {
+        var length = Convert.ToInt32(SettingsService.GetValue("SecurPasswordLength"));
+
+        if (opts == null)
+            opts = new PasswordOptions()
+            {
+                RequiredLength = length,
+                RequiredUniqueChars = 4,
+                RequireDigit = true,
+                RequireLowercase = true,
+                RequireNonAlphanumeric = true,
+                RequireUppercase = true
+            };
+
+        string[] randomChars = new[] {
+            "ABCDEFGHJKLMNOPQRSTUVWXYZ",    // прописные буквы
+            "abcdefghijkmnopqrstuvwxyz",    // строчные буквы
+            "0123456789",                   // цифры
+            "!@$?_-"                        // не альфонумерические
+        };
+
+        List<char> chars = new List<char>();
+
+        if (opts.RequireUppercase)
+            chars.Insert(NextRandom(0, chars.Count),
+                randomChars[0][NextRandom(0, randomChars[0].Length)]);
+
+        if (opts.RequireLowercase)
+            chars.Insert(NextRandom(0, chars.Count),
+                randomChars[1][NextRandom(0, randomChars[1].Length)]);
+
+        if (opts.RequireDigit)
+            chars.Insert(NextRandom(0, chars.Count),
+                randomChars[2][NextRandom(0, randomChars[2].Length)]);
+
+        if (opts.RequireNonAlphanumeric)
+            chars.Insert(NextRandom(0, chars.Count),
+                randomChars[3][NextRandom(0, randomChars[3].Length)]);
+
+        for (int i = chars.Count; i < opts.RequiredLength || chars.Distinct().Count() < opts.RequiredUniqueChars; i++)
+        {
+            string rcs = randomChars[NextRandom(0, randomChars.Length)];
+            chars.Insert(NextRandom(0, chars.Count),
+                rcs[NextRandom(0, rcs.Length)]);
+        }
+
+        return new string(chars.ToArray());
+    }
+
+    /// <summary>
+    /// Криптографически стойкое случайное число в диапазоне [minValue, maxValue).
+    /// </summary>
+    /// <param name="minValue"></param>
+    /// <param name="maxValue"></param>
+    /// <returns></returns>
+    private static int NextRandom(int minValue, int maxValue)
+    {
+        return maxValue > minValue ? RandomNumberGenerator.GetInt32(minValue, maxValue) : minValue;
+    }
+
+    /// <summary>
+    /// Хеширование пароля.
+    /// </summary>
+    /// <param name="password"></param>
+    /// <returns></returns>
+    /// <exception cref="ArgumentNullException"></exception>
+    public static string HashPassword(string password)
+    {
+        if (password == null)
+        {
+            throw new ArgumentNullException(nameof(password));
+        }
+
+        byte[] salt;
+        byte[] buffer2;
+        using (Rfc2898DeriveBytes bytes = new Rfc2898DeriveBytes(password, 0x10, 0x3e8))
+        {
+            salt = bytes.Salt;
+            buffer2 = bytes.GetBytes(0x20);
+        }
+        byte[] dst = new byte[0x31];
+        Buffer.BlockCopy(salt, 0, dst, 1, 0x10);
+        Buffer.BlockCopy(buffer2, 0, dst, 0x11, 0x20);
+        return Convert.ToBase64String(dst);
+    }
+
+    /// <summary>
+    /// Проверка пароля на совпадение с хешированной строкой.
+    /// </summary>
+    /// <param name="hashedPassword"></param>
+    /// <param name="password"></param>
+    /// <returns></returns>
+    /// <exception cref="ArgumentNullException"></exception>
+    public static bool VerifyHashedPassword(string hashedPassword, string password)
+    {
+        if (hashedPassword == null)
+        {
+            return false;
+        }
+
+        if (password == null)
+        {
+            throw new ArgumentNullException(nameof(password));
+        }
+
+        byte[] src = Convert.FromBase64String(hashedPassword);
+        if ((src.Length != 0x31) || (src[0] != 0))
+        {
+            return false;
+        }
+
+        byte[] salt = new byte[0x10];
+        Buffer.BlockCopy(src, 1, salt, 0, 0x10);
+        byte[] buffer2 = new byte[0x20];
+        Buffer.BlockCopy(src, 0x11, buffer2, 0, 0x20);
+        byte[] buffer3;
+        using (Rfc2898DeriveBytes bytes = new Rfc2898DeriveBytes(password, salt, 0x3e8))
+        {
+            buffer3 = bytes.GetBytes(0x20);
+        }
+
+        return buffer2.SequenceEqual(buffer3);
+    }
+}
