@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Principal;
-using static FreeFront.Routers.APIRouter;
 
 namespace FreeFront.Attributes
 {

@@ -1,13 +1,9 @@
 using FreeFront.Models;
-using FreeFront.Services.SEO;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Mvc;
 using System.Security.Claims;
 using FreeFront.Services;
-using static FreeFront.Routers.PagesRouter;
-using FreeFront.Plugins.Bridge.TwoFactorAuth;
-using FreeFront.Services.CMS;
 using FreeFront.Attributes;
 
 namespace FreeFront.Controllers

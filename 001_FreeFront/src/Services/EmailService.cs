@@ -16,7 +16,7 @@ public class EmailService
     /// <param name="subject">Заголовок письма.</param>
     /// <param name="message">Содержимое сообщения.</param>
     /// <returns></returns>
-    public async Task SendEmailAsync(string email, string subject, string message)
+    public async Task<bool> SendEmailAsync(string email, string subject, string message)
     {
         try
         {
@@ -35,11 +35,13 @@ public class EmailService
 
                 await client.DisconnectAsync(true);
             }
+            return true;
         }
         catch (Exception ex)
         {
             Console.WriteLine(ex.Message);
             Console.WriteLine(ex.StackTrace);
+            return false;
         }
     }
 }

@@ -18,7 +18,7 @@ public class FilesService
 
             DirectoryInfo folder = new DirectoryInfo(resourceFolder);
 
-            foreach (var dir in folder.GetDirectories(resourceFolder))
+            foreach (var dir in folder.GetDirectories())
             {
                 dir.Delete(true);
             }

@@ -25,7 +25,7 @@ public class LogsController : ControllerBase
     [HttpGet("get")]
     public IActionResult Get(string date)
     {
-        string fileName = Path.Combine(appSvc.GetContentPath, "Logs", DateTime.Now.ToShortDateString() + ".log");
+        string fileName = Path.Combine(appSvc.GetContentPath, "Logs", DateTime.Now.ToShortDateString().Replace("/", ".") + ".log");
 
         if (!string.IsNullOrEmpty(date))
         {

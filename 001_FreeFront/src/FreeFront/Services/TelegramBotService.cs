@@ -33,7 +33,7 @@ public class TelegramBotService
                 foreach (var admin in IdAdmins.Split(';'))
                 {
                     var chatMsgId = Convert.ToInt64(admin);
-                    var message = await botClient.SendTextMessageAsync(chatId: chatMsgId, text: text, parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);
+                    var message = await botClient.SendMessage(chatId: chatMsgId, text: text, parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);
                 }
                 return;
             }
@@ -47,6 +47,6 @@ public class TelegramBotService
     }
     public TelegramBotService()
     {
-        botClient = new TelegramBotClient(botKey);
+        botClient = new TelegramBotClient(new TelegramBotClientOptions(botKey, SettingsService.GetValue("TGApiUrl")));
     }
 }

@@ -1,7 +1,6 @@
 using Asp.Versioning;
 using FreeFront.Areas.Api.Models;
 using FreeFront.DataBase;
-using FreeFront.Extensions;
 using FreeFront.Models;
 using FreeFront.Services;
 using Microsoft.AspNetCore.Authentication;
@@ -79,7 +78,6 @@ namespace FreeFront.Areas.Api.Controllers
                 {
                     LogService.Add("Пользователь заблокирован.Превышено число попыток входа", LogType.Warn, person.Email);
                     person.ItsBlocked = true;
-                    person.BadPassCount = 0;
                     person.DateBadPassBlocked = DateTime.Now.ToString();
                     db.Users.Update(person);
                     await db.SaveChangesAsync();
@@ -206,7 +204,7 @@ namespace FreeFront.Areas.Api.Controllers
                 {
                     EmailService emailService = new EmailService();
                     string subject = "Подтверждение адреса электронной почты";
-                    string url = $"{HttpContext.Request.Scheme}://{HttpContext.Request.Host}/api/account/confirmemail/{emailConfirmKey}";
+                    string url = $"{HttpContext.Request.Scheme}://{HttpContext.Request.Host}/api/v1/account/confirmemail/{Uri.EscapeDataString(emailConfirmKey)}";
                     string message =
                         $"Для подверждения адреса электронной почты на сайте {SettingsService.GetValue("GeneralName")} перейдите по ссылке: <a href=\"{url}\" target=\"_blank\">{url}</a> <p>Если Вы не регистрировались на сайте, то игнорируйте данное сообщение </p>";
                     bool sendEmail = await emailService.SendEmailAsync(email, subject, message);
@@ -415,6 +413,25 @@ namespace FreeFront.Areas.Api.Controllers
                 return StatusCode(200);
             }
 
+            return new RedirectResult("/");
+        }
+
+        [HttpGet]
+        [AllowAnonymous]
+        [Route("confirmemail/{key}")]
+        [ProducesResponseType(200)]
+        [ProducesResponseType(typeof(ErrorMessage), 404)]
+        public async Task<IActionResult> ConfirmEmail(string key)
+        {
+            var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(x => x.EmailConfirmedKey == key);
+            if (user == null)
+            {
+                return StatusCode(404, new ErrorMessage { Message = "Пользователь не найден" });
+            }
+            user.ItsEmailConfirmed = true;
+            db.Users.Update(user);
+            await db.SaveChangesAsync();
+            LogService.Add($"Пользователь подтвердил email", LogType.Info, user.Email);
             return new RedirectResult("/");
         }
 

@@ -1,0 +1,7 @@
+namespace FreeFront.Models
+{
+    public class PostMeta
+    {
+        public int Id { get; set; }
+    }
+}

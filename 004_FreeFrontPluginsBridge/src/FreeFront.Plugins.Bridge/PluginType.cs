@@ -1,0 +1,8 @@
+namespace FreeFront.Plugins.Bridge;
+
+public enum PluginType
+{
+    Administration,
+    PageShow,
+    ConfigAndPageShow,
+}
