@@ -23,21 +23,27 @@ public class FreeFrontHost : IDisposable
 
     protected FreeFrontHost(params (string Key, string Value)[] settings)
     {
+        MakeContentFolder(ContentPath, settings);
+        Start();
+    }
+
+    /// <summary>Копия папки содержимого программы с заданными настройками.</summary>
+    public static void MakeContentFolder(string path, params (string Key, string Value)[] settings)
+    {
         var source = Path.Combine(Root, "001_FreeFront", "src");
         foreach (var folder in new[] { "Data", "Themes", "ThemeAdmin" })
         {
-            CopyFolder(Path.Combine(source, folder), Path.Combine(ContentPath, folder));
+            CopyFolder(Path.Combine(source, folder), Path.Combine(path, folder));
         }
-        Directory.CreateDirectory(Path.Combine(ContentPath, "AppData"));
-        Directory.CreateDirectory(Path.Combine(ContentPath, "wwwroot"));
-        Directory.CreateDirectory(Path.Combine(ContentPath, "Plugins"));
+        Directory.CreateDirectory(Path.Combine(path, "AppData"));
+        Directory.CreateDirectory(Path.Combine(path, "wwwroot"));
+        Directory.CreateDirectory(Path.Combine(path, "Plugins"));
         var xml = XDocument.Load(Path.Combine(source, "AppData", "settings.xml"));
         foreach (var (key, value) in settings)
         {
             xml.Descendants("setting").Single(x => x.Attribute("key")!.Value == key).Value = value;
         }
-        xml.Save(Path.Combine(ContentPath, "AppData", "settings.xml"));
-        Start();
+        xml.Save(Path.Combine(path, "AppData", "settings.xml"));
     }
 
     public void Start()
