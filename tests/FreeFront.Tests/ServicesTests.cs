@@ -15,6 +15,8 @@ public class ServicesTests(ServicesTests.Content content) : IClassFixture<Servic
     {
         public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "freefront-" + Guid.NewGuid().ToString("N"));
 
+        private readonly string folder = Environment.CurrentDirectory;
+
         public Content()
         {
             FreeFrontHost.MakeContentFolder(Path);
@@ -29,7 +31,11 @@ public class ServicesTests(ServicesTests.Content content) : IClassFixture<Servic
             PostCategoriesService.Init();
         }
 
-        public void Dispose() => Directory.Delete(Path, true);
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = folder;
+            Directory.Delete(Path, true);
+        }
     }
 
     private class WebHostEnvironment : IWebHostEnvironment

@@ -17,7 +17,7 @@ public sealed class StubsFixture : IDisposable
     public StubsFixture()
     {
         var script = Path.Combine(FreeFrontHost.Root, "stubs", "start.sh");
-        process = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{OutPath}\" {SmtpPort} {TelegramPort}"))!;
+        process = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{OutPath}\" {SmtpPort} {TelegramPort}") { WorkingDirectory = FreeFrontHost.Root })!;
         foreach (var port in new[] { SmtpPort, TelegramPort })
         {
             for (var i = 0; ; i++)
