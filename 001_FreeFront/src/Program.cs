@@ -1,5 +1,4 @@
 using Asp.Versioning;
-using Asp.Versioning.ApiExplorer;
 using FreeFront;
 using FreeFront.DataBase;
 using FreeFront.Filters;
