@@ -70,8 +70,9 @@ public class Plugin : IPlugin
         {
             PluginPageContent = File.ReadAllText(viewFile);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            appService.LogAddInfo("Не удалось прочитать страницу плагина: " + ex.Message);
         }
 
         
