@@ -43,7 +43,7 @@ public static class PluginServiceExtension
                         if (plugin != null && plugin.ItsNeedRemove)
                         {
                             var success = false;
-                            while (!success)
+                            for (var attempt = 0; attempt < 3 && !success; attempt++)
                             {
                                 try
                                 {

@@ -27,6 +27,7 @@ var services = builder.Services;
 services.AddDbContext<AppDbContext>();
 services.AddSingleton(services);
 services.AddSingleton<IApplicationService, ApplicationService>();
+services.AddTransient<StaticPagesMiddleware>();
 services.AddControllersWithViews(options => options.Filters.Add<ExceptionFilter>());
 services.AddAuthentication("Cookies").AddCookie("Cookies");
 services.AddApiVersioning(options =>

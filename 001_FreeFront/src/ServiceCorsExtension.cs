@@ -37,7 +37,7 @@ public static class ServiceCorsExtension
                                       }
                                       else
                                       {
-                                          var origins = corsOriginsString.Split(',', StringSplitOptions.None);
+                                          var origins = corsOriginsString.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                                           policy.WithOrigins(origins);
                                       }
                                   });

@@ -31,9 +31,9 @@ public class AccountTests(AccountTests.Fixture fixture) : IClassFixture<AccountT
 
     private FreeFrontHost host => fixture.Host;
 
-    private Task<HttpResponseMessage> Register(string email, string password = "secret1", string? confirm = null) =>
+    private Task<HttpResponseMessage> Register(string email, string password = "secret1", string? confirm = null, string returnUrl = "") =>
         host.Client().PostAsync("/api/v1/account/register",
-            Form(("Email", email), ("Password", password), ("PasswordConfirm", confirm ?? password), ("Name", "Тест")));
+            Form(("Email", email), ("Password", password), ("PasswordConfirm", confirm ?? password), ("Name", "Тест"), ("ReturnUrl", returnUrl)));
 
     private Task<HttpResponseMessage> Login(string email, string password) =>
         host.Client().PostAsync("/api/v1/account/login", Form(("Email", email), ("Password", password)));
@@ -70,6 +70,12 @@ public class AccountTests(AccountTests.Fixture fixture) : IClassFixture<AccountT
 
         await host.SaveSettings(("SecurBadPassBlockedTime", "0"));
         Assert.Equal(HttpStatusCode.OK, (await Login("lock@mail.com", "secret1")).StatusCode);
+
+        await Json(await Register("typo@mail.com"));
+        foreach (var password in new[] { "wrong", "wrong", "secret1", "wrong", "wrong", "secret1" })
+        {
+            Assert.Equal(password == "wrong" ? HttpStatusCode.BadRequest : HttpStatusCode.OK, (await Login("typo@mail.com", password)).StatusCode);
+        }
     }
 
     [Fact]
@@ -78,6 +84,10 @@ public class AccountTests(AccountTests.Fixture fixture) : IClassFixture<AccountT
         Assert.Equal("user", (await Json(await Register("new@mail.com")))["role"]!.GetValue<string>());
         var user = await host.SignIn("new@mail.com", "secret1");
         Assert.Equal("\"user\"", await user.GetStringAsync("/api/v1/account/getrole"));
+
+        var back = await Register("back@mail.com", returnUrl: "https://example.org/");
+        Assert.Equal(HttpStatusCode.Redirect, back.StatusCode);
+        Assert.Equal("/", back.Headers.Location!.OriginalString);
     }
 
     [Fact]
@@ -120,6 +130,16 @@ public class AccountTests(AccountTests.Fixture fixture) : IClassFixture<AccountT
         Assert.Equal(2, messages.Length);
         Assert.Contains(messages, x => x.Contains("\"chat_id\":111"));
         Assert.Contains(messages, x => x.Contains("\"chat_id\":222"));
+
+        await host.SaveSettings(("TGBotKey", ""));
+        try
+        {
+            Assert.Equal("user", (await Json(await Register("nokey@mail.com")))["role"]!.GetValue<string>());
+        }
+        finally
+        {
+            await host.SaveSettings(("TGBotKey", "123456:BOT_TOKEN"));
+        }
     }
 
     [Fact]
@@ -135,5 +155,17 @@ public class AccountTests(AccountTests.Fixture fixture) : IClassFixture<AccountT
         Assert.Equal(HttpStatusCode.OK, change.StatusCode);
         await host.SignIn("restore@mail.com", "changed1");
         Assert.Equal(HttpStatusCode.BadRequest, (await Login("restore@mail.com", temporary)).StatusCode);
+
+        restore = await host.Client().PostAsync("/api/v1/account/restorepassword", Form(("Email", "restore@mail.com"), ("ReturnUrl", "https://example.org/")));
+        Assert.Equal("/", restore.Headers.Location!.OriginalString);
+        await host.SaveSettings(("EmailSMTPPort", FreePort().ToString()));
+        try
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, (await host.Client().PostAsync("/api/v1/account/restorepassword", Form(("Email", "restore@mail.com")))).StatusCode);
+        }
+        finally
+        {
+            await host.SaveSettings(("EmailSMTPPort", fixture.Stubs.SmtpPort.ToString()));
+        }
     }
 }

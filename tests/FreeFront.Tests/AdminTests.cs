@@ -39,6 +39,9 @@ public class AdminTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         var edit = Form(("Id", id), ("Name", "Иван Петров"), ("Email", "ivan@mail.com"), ("PasswordHash", user["passwordHash"]!.GetValue<string>()), ("Avatar", "/ivan.png"), ("Role", "author"));
         await Json(await admin.PostAsync("/api/v1/users/save", edit));
         Assert.Equal("Иван Петров", (await Json(await admin.GetAsync($"/api/v1/users/getsingle?id={id}")))["name"]!.GetValue<string>());
+        await host.SignIn("ivan@mail.com", "secret1");
+        await Json(await admin.PostAsync("/api/v1/users/save", Form(("Id", id), ("Name", "Иван"), ("Email", "ivan@mail.com"), ("PasswordHash", "secret2"), ("Avatar", "/ivan.png"), ("Role", "author"))));
+        await host.SignIn("ivan@mail.com", "secret2");
         Assert.Equal(id, (await Json(await admin.GetAsync("/api/v1/users/get?take=1")))[0]!["id"]!.ToString());
         Assert.Equal(id, (await Json(await admin.GetAsync("/api/v1/users/find?name=ivan")))[0]!["id"]!.ToString());
         Assert.Equal("5", await admin.GetStringAsync("/api/v1/users/getcount?blocked=false"));

@@ -16,6 +16,17 @@ public class FilesTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         var id = file["id"]!.GetValue<int>();
         var url = file["url"]!.GetValue<string>();
         Assert.Equal("Привет", await host.Client().GetStringAsync(url));
+        var urls = new List<string> { url };
+        foreach (var text in new[] { "Второй", "Третий" })
+        {
+            urls.Add((await Json(await admin.PostAsync("/api/v1/files/uploadfile", Upload("hello.txt", text))))["url"]!.GetValue<string>());
+        }
+        Assert.Equal(["Привет", "Второй", "Третий"], await Task.WhenAll(urls.Select(x => host.Client().GetStringAsync(x))));
+        Assert.Equal("Недопустимый тип файла", await Error(await admin.PostAsync("/api/v1/files/uploadfile", Upload("page.html", "<script></script>")), HttpStatusCode.BadRequest));
+
+        var folder = url.Split('/')[1][..3];
+        await Json(await admin.PostAsync("/api/v1/posts/save", PostsTests.Post("/" + folder)));
+        Assert.Contains("<title>Запись о море - FreeFront</title>", await host.Client().GetStringAsync("/" + folder));
 
         var info = Form(("Id", id.ToString()), ("Alt", "Приветствие"), ("Tags", "greeting"), ("Title", "Привет"));
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/v1/files/savefileinfo", info)).StatusCode);
@@ -68,7 +79,8 @@ public class FilesTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync("/api/v1/usermeta/getlast")).StatusCode);
         Assert.Equal("Доступ только администраторам", await Error(await user.GetAsync("/api/v1/usermeta/getbyuserid?id=4"), HttpStatusCode.Unauthorized));
 
-        Assert.Equal(HttpStatusCode.OK, (await user.GetAsync($"/api/v1/usermeta/remove?id={id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await user.GetAsync($"/api/v1/usermeta/remove?id={id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await user.PostAsync($"/api/v1/usermeta/remove?id={id}", null)).StatusCode);
         Assert.Equal("0", await user.GetStringAsync("/api/v1/usermeta/getcount"));
     }
 
@@ -80,7 +92,7 @@ public class FilesTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         var id = (await Json(await owner.PostAsync("/api/v1/usermeta/save", Form(("Key", "k"), ("Value", "v")))))["id"]!.ToString();
         Assert.Equal("Вы не являетесь автором данной записи", await Error(await other.GetAsync($"/api/v1/usermeta/getsingle?id={id}"), HttpStatusCode.Unauthorized));
         Assert.Equal("Вы не можете редактировать чужую запись", await Error(await other.PostAsync("/api/v1/usermeta/save", Form(("Id", id), ("Key", "k"), ("Value", "x"))), HttpStatusCode.BadRequest));
-        Assert.Equal(HttpStatusCode.BadRequest, (await other.GetAsync($"/api/v1/usermeta/remove?id={id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.PostAsync($"/api/v1/usermeta/remove?id={id}", null)).StatusCode);
 
         await host.SaveSettings(("SecurUserMetaSingleLength", "3"));
         Assert.StartsWith("Количество символов", await Error(await owner.PostAsync("/api/v1/usermeta/save", Form(("Key", "k"), ("Value", "long"))), HttpStatusCode.BadRequest));

@@ -48,8 +48,11 @@ public class PagesTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         Assert.Contains("у вас нет прав", await response.Content.ReadAsStringAsync());
 
-        var page = await (await host.SignIn("login@mail.com")).GetStringAsync("/admin/users");
+        var admin = await host.SignIn("login@mail.com");
+        var page = await admin.GetStringAsync("/admin/users");
         Assert.Contains("<title>Все пользователи - Панель управления FreeFront</title>", page);
+        var statuses = await Task.WhenAll(Enumerable.Range(0, 40).Select(async i => (await admin.GetAsync(i % 2 == 0 ? "/" : "/admin/users")).StatusCode));
+        Assert.All(statuses, x => Assert.Equal(HttpStatusCode.OK, x));
     }
 
     [Fact]

@@ -21,9 +21,12 @@ public class PluginsTests
             var plugin = Path.Combine(Root, "002_FreeFrontLogs", "src", "FreeFront.Logs", "bin", Configuration, "net10.0", "FreeFront.Logs.dll");
             archive.CreateEntryFromFile(plugin, "Plugins/FreeFront.Logs.dll");
         }
-        var upload = new MultipartFormDataContent { { new ByteArrayContent(zip.ToArray()), "file", "FreeFront.Logs.zip" } };
+        MultipartFormDataContent Upload() => new() { { new ByteArrayContent(zip.ToArray()), "file", "FreeFront.Logs.zip" } };
         var admin = await host.SignIn("login@mail.com");
-        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/v1/plugins/instal", upload)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/v1/plugins/instal", Upload())).StatusCode);
+        host.Restart();
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/v1/plugins/instal", Upload())).StatusCode);
+        Assert.False(File.Exists(Path.Combine(host.ContentPath, "Plugins", "FreeFront.Logs.zip")));
         host.Restart();
 
         async Task<JsonNode?> Plugin() => (await Json(await admin.GetAsync("/api/v1/plugins/get"))).AsArray().SingleOrDefault();

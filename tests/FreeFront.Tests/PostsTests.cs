@@ -28,6 +28,12 @@ public class PostsTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         Assert.Equal("<p>Море</p>", (await Json(await admin.GetAsync($"/api/v1/posts/getsingle?id={id}")))["content"]!.GetValue<string>());
         Assert.True(int.Parse(await admin.GetStringAsync("/api/v1/posts/getcount")) > 20);
         Assert.Contains("<title>Запись о море - FreeFront</title>", await host.Client().GetStringAsync("/sea"));
+        Assert.Equal("<p>Море</p>", (await Json(await host.Client().GetAsync($"/api/v1/posts/getsingle?id={id}")))["content"]!.GetValue<string>());
+
+        var hidden = (await Json(await admin.PostAsync("/api/v1/posts/save", Post("/hidden", ("ItsPublic", "false")))))["id"]!.GetValue<int>();
+        Assert.DoesNotContain((await Json(await host.Client().GetAsync("/api/v1/posts/get?take=100"))).AsArray(), x => x!["id"]!.GetValue<int>() == hidden);
+        Assert.DoesNotContain((await Json(await host.Client().GetAsync("/api/v1/posts/getbycategoryid?id=3"))).AsArray(), x => x!["id"]!.GetValue<int>() == hidden);
+        Assert.Equal("Запись с данным URL уже существует", await Error(await admin.PostAsync("/api/v1/posts/save", Post("/sea", ("Id", hidden.ToString()))), HttpStatusCode.BadRequest));
 
         await Json(await admin.PostAsync("/api/v1/posts/save", Post("/sea", ("Id", id.ToString()), ("Title", "Запись об океане"))));
         Assert.Contains("<title>Запись об океане - FreeFront</title>", await host.Client().GetStringAsync("/sea"));
@@ -49,11 +55,16 @@ public class PostsTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         Assert.Equal("Вы не являетесь автором данной записи", await Error(await author.GetAsync($"/api/v1/posts/remove?id={adminPost}"), HttpStatusCode.Unauthorized));
         Assert.Equal("Нельзя удалять системные страницы", await Error(await admin.GetAsync("/api/v1/posts/remove?id=2"), HttpStatusCode.BadRequest));
         Assert.Equal("Нельзя менять URL системных страниц", await Error(await admin.PostAsync("/api/v1/posts/save", Post("/login-new", ("Id", "2"), ("ItsSystemPage", "true"))), HttpStatusCode.BadRequest));
+        Assert.Equal("Нельзя менять URL системных страниц", await Error(await admin.PostAsync("/api/v1/posts/save", Post("/login-new", ("Id", "2"), ("ItsSystemPage", "false"))), HttpStatusCode.BadRequest));
         Assert.Equal("Запись с данным URL уже существует", await Error(await admin.PostAsync("/api/v1/posts/save", Post("/")), HttpStatusCode.BadRequest));
 
-        var authorPost = (await Json(await author.PostAsync("/api/v1/posts/save", Post("/author-post", ("UserId", "3")))))["id"]!.ToString();
-        Assert.Equal(HttpStatusCode.OK, (await host.Client().GetAsync("/author-post")).StatusCode);
-        await Json(await author.PostAsync("/api/v1/posts/save", Post("/author-post", ("Id", authorPost), ("UserId", "3"))));
+        var authorPost = await Json(await author.PostAsync("/api/v1/posts/save", Post("/author-post")));
+        Assert.Equal(3, authorPost["userId"]!.GetValue<int>());
+        Assert.False(authorPost["itsVerify"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await host.Client().GetAsync("/author-post")).StatusCode);
+        var edited = await Json(await author.PostAsync("/api/v1/posts/save", Post("/author-post", ("Id", authorPost["id"]!.ToString()), ("ItsSystemPage", "true"))));
+        Assert.Equal(3, edited["userId"]!.GetValue<int>());
+        Assert.False(edited["itsSystemPage"]!.GetValue<bool>());
         Assert.Equal(HttpStatusCode.Forbidden, (await host.Client().GetAsync("/author-post")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await author.GetAsync("/author-post")).StatusCode);
     }
@@ -104,6 +115,16 @@ public class PostsTests(FreeFrontHost host) : IClassFixture<FreeFrontHost>
         Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync($"/api/v1/comments/remove?id={id}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"/api/v1/comments/remove?id={id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client().GetAsync($"/api/v1/comments/getsingle?id={id}")).StatusCode);
+
+        await host.SaveSettings(("CommentsItsVerify", "false"));
+        try
+        {
+            Assert.True((await Json(await user.PostAsync("/api/v1/comments/save", Form(("IdPost", post), ("Content", "Сразу")))))["itsVerify"]!.GetValue<bool>());
+        }
+        finally
+        {
+            await host.SaveSettings(("CommentsItsVerify", "true"));
+        }
     }
 
     [Fact]

@@ -5,6 +5,8 @@ using FreeFront.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.FileProviders;
+using System.Security.Cryptography;
+using System.Xml.Linq;
 
 namespace FreeFront.Tests;
 
@@ -70,6 +72,13 @@ public class ServicesTests(ServicesTests.Content content) : IClassFixture<Servic
         Assert.Contains("Тесты", SettingsService.SettingCategories);
         Assert.Equal("Сохранено", SettingsService.GetValue("GeneralName"));
         SettingsService.SetValue("GeneralName", "FreeFront");
+
+        var file = Path.Combine(content.Path, "AppData", "settings.xml");
+        var xml = XDocument.Load(file);
+        xml.Descendants("setting").Single(x => x.Attribute("key")!.Value == "Theme").Attribute("itspublic")!.Remove();
+        xml.Save(file);
+        SettingsService.Init();
+        Assert.False(SettingsService.Settings.Single(x => x.Key == "Theme").ItsPublic);
     }
 
     [Fact]
@@ -83,6 +92,13 @@ public class ServicesTests(ServicesTests.Content content) : IClassFixture<Servic
         Assert.False(PasswordService.VerifyHashedPassword(Convert.ToBase64String(new byte[16]), "secret"));
         Assert.Throws<ArgumentNullException>(() => PasswordService.HashPassword(null!));
         Assert.Throws<ArgumentNullException>(() => PasswordService.VerifyHashedPassword(hash, null!));
+        var bytes = Convert.FromBase64String(hash);
+        Assert.Equal(1, bytes[0]);
+        Assert.Equal(bytes[17..], Rfc2898DeriveBytes.Pbkdf2("secret", bytes[1..17], 100000, HashAlgorithmName.SHA512, 32));
+        var stored = new byte[49];
+        bytes[1..17].CopyTo(stored, 1);
+        Rfc2898DeriveBytes.Pbkdf2("secret", bytes[1..17], 1000, HashAlgorithmName.SHA1, 32).CopyTo(stored, 17);
+        Assert.True(PasswordService.VerifyHashedPassword(Convert.ToBase64String(stored), "secret"));
 
         var password = PasswordService.GenerateRandomPassword();
         Assert.True(password.Length >= 6);
@@ -168,6 +184,16 @@ public class ServicesTests(ServicesTests.Content content) : IClassFixture<Servic
         var child = tree.IndexOf("data-catname=\"Категория 4\"", nested);
         Assert.True(parent > 0 && nested > parent && child > nested);
         Assert.Contains("<li class=\"mb-2\"><button type=\"button\" class=\"btn btn-sm btn-outline-primary border-0 w-100 text-start\" data-catid=\"1\" data-catname=\"Без категории\">", tree);
+
+        Assert.All(Enumerable.Range(0, 8).AsParallel().Select(_ => HtmlHelpers.CategoryTree(null!).ToString()), x => Assert.Equal(tree, x));
+        using (AppDbContext db = new AppDbContext())
+        {
+            var category = db.PostCategories.Add(new PostCategory { Name = "<b>\"Жирная\"</b>", NameUrl = "bold" }).Entity;
+            db.SaveChanges();
+            Assert.Contains("data-catname=\"&lt;b&gt;&quot;Жирная&quot;&lt;/b&gt;\">&lt;b&gt;&quot;Жирная&quot;&lt;/b&gt;</button>", HtmlHelpers.CategoryTree(null!).ToString());
+            db.PostCategories.Remove(category);
+            db.SaveChanges();
+        }
 
         var span = HtmlHelpers.InfoSpan(null!, "Подсказка").ToString();
         Assert.Equal("<span class=\"small text-muted\"><i class=\"bi bi-info-circle me-2\"></i>Подсказка</span>", span);

@@ -16,6 +16,11 @@ public class LogService
     private static readonly string logsFolderPath = Path.Combine(Environment.CurrentDirectory, "Logs");
 
     /// <summary>
+    /// Одна запись в файл лога за раз.
+    /// </summary>
+    private static readonly SemaphoreSlim fileLock = new SemaphoreSlim(1, 1);
+
+    /// <summary>
     /// Ведение лога.
     /// </summary>
     /// <param name="message">Сообщение.</param>
@@ -39,13 +44,21 @@ public class LogService
 
                 Console.WriteLine(result.Replace(';', '\t').Replace("\n", string.Empty));
 
-                if (File.Exists(fileName) == true)
+                await fileLock.WaitAsync();
+                try
                 {
-                    await File.AppendAllTextAsync(fileName, result);
+                    if (File.Exists(fileName) == true)
+                    {
+                        await File.AppendAllTextAsync(fileName, result);
+                    }
+                    else
+                    {
+                        await File.WriteAllTextAsync(fileName, result);
+                    }
                 }
-                else
+                finally
                 {
-                    await File.WriteAllTextAsync(fileName, result);
+                    fileLock.Release();
                 }
             }
         }
@@ -78,13 +91,21 @@ public class LogService
 
                 Console.WriteLine(result.Replace(';', '\t').Replace("\n", string.Empty));
 
-                if (File.Exists(fileName) == true)
+                fileLock.Wait();
+                try
                 {
-                    File.AppendAllText(fileName, result);
+                    if (File.Exists(fileName) == true)
+                    {
+                        File.AppendAllText(fileName, result);
+                    }
+                    else
+                    {
+                        File.WriteAllText(fileName, result);
+                    }
                 }
-                else
+                finally
                 {
-                    File.WriteAllText(fileName, result);
+                    fileLock.Release();
                 }
             }
         }

@@ -12,6 +12,11 @@ namespace FreeFront.Services;
 public static class PasswordService
 {
     /// <summary>
+    /// Число итераций PBKDF2 (HMAC-SHA512) для хешей версии 1.
+    /// </summary>
+    private const int HashIterations = 100000;
+
+    /// <summary>
     /// Генерация случайного пароля.
     /// </summary>
     /// <param name="opts"></param>
@@ -90,14 +95,10 @@ public static class PasswordService
             throw new ArgumentNullException(nameof(password));
         }
 
-        byte[] salt;
-        byte[] buffer2;
-        using (Rfc2898DeriveBytes bytes = new Rfc2898DeriveBytes(password, 0x10, 0x3e8))
-        {
-            salt = bytes.Salt;
-            buffer2 = bytes.GetBytes(0x20);
-        }
+        byte[] salt = RandomNumberGenerator.GetBytes(0x10);
+        byte[] buffer2 = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA512, 0x20);
         byte[] dst = new byte[0x31];
+        dst[0] = 1;
         Buffer.BlockCopy(salt, 0, dst, 1, 0x10);
         Buffer.BlockCopy(buffer2, 0, dst, 0x11, 0x20);
         return Convert.ToBase64String(dst);
@@ -123,7 +124,7 @@ public static class PasswordService
         }
 
         byte[] src = Convert.FromBase64String(hashedPassword);
-        if ((src.Length != 0x31) || (src[0] != 0))
+        if ((src.Length != 0x31) || (src[0] > 1))
         {
             return false;
         }
@@ -133,9 +134,17 @@ public static class PasswordService
         byte[] buffer2 = new byte[0x20];
         Buffer.BlockCopy(src, 0x11, buffer2, 0, 0x20);
         byte[] buffer3;
-        using (Rfc2898DeriveBytes bytes = new Rfc2898DeriveBytes(password, salt, 0x3e8))
+        if (src[0] == 1)
         {
-            buffer3 = bytes.GetBytes(0x20);
+            buffer3 = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA512, 0x20);
+        }
+        else
+        {
+            //Хеш версии 0 (SHA-1, 1000 итераций), сохранённый ранее
+            using (Rfc2898DeriveBytes bytes = new Rfc2898DeriveBytes(password, salt, 0x3e8))
+            {
+                buffer3 = bytes.GetBytes(0x20);
+            }
         }
 
         return buffer2.SequenceEqual(buffer3);

@@ -1,3 +1,4 @@
+using System.Net;
 using FreeFront.DataBase;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -14,6 +15,7 @@ public static class HtmlHelpers
         return new HtmlString(strIcon);
     }
     
+    [ThreadStatic]
     private static string treeResult = "";
     public static HtmlString CategoryTree(this IHtmlHelper html)
     {
@@ -24,7 +26,7 @@ public static class HtmlHelpers
         
         GetChildCategories(0);
 
-        treeResult += "</div></div></ul>";
+        treeResult += "</ul></div></div>";
         return new HtmlString(treeResult);
     }
 
@@ -43,7 +45,7 @@ public static class HtmlHelpers
         {
             foreach (var item in list)
             {
-                string strBtn = $"<button type=\"button\" class=\"btn btn-sm btn-outline-primary border-0 w-100 text-start\" data-catid=\"{item.Id}\" data-catname=\"{item.Name}\">{item.Name}</button>";
+                string strBtn = $"<button type=\"button\" class=\"btn btn-sm btn-outline-primary border-0 w-100 text-start\" data-catid=\"{item.Id}\" data-catname=\"{WebUtility.HtmlEncode(item.Name)}\">{WebUtility.HtmlEncode(item.Name)}</button>";
                 if (AnyChildCategory(item.Id))
                 {
                     treeResult += "<li><div class=\"btn-group d-flex mb-2\"><span class=\"btn btn-sm btn-outline-primary border-0 caret-tree\"></span>" + strBtn + "</div>";

@@ -8,15 +8,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace FreeFront.Middleware;
 
-public class StaticPagesMiddleware
+/// <summary>
+/// Создаётся на каждый запрос (AddTransient в Program.cs): поля ниже относятся к одному запросу.
+/// </summary>
+public class StaticPagesMiddleware : IMiddleware
 {
-    private readonly RequestDelegate _next;
-
-    public StaticPagesMiddleware(RequestDelegate next)
-    {
-        _next = next;
-    }
-
     Stopwatch sw = new Stopwatch();
     long consumedInMegabytes;
     private RegexOptions      regexOptions         = RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace;
@@ -27,7 +23,7 @@ public class StaticPagesMiddleware
     List<string>              generateErrorList    = new List<string>();
 
 
-    public async Task InvokeAsync(HttpContext context)
+    public async Task InvokeAsync(HttpContext context, RequestDelegate _next)
     {
         string path = context.Request.Path;
         
@@ -105,7 +101,7 @@ public class StaticPagesMiddleware
         //Папки в корне
         foreach (var folder in folderInfo.GetDirectories())
         {
-            if (folder.Name.ToLower().StartsWith((path.ToLower().TrimStart('/'))))
+            if ((path.ToLower().TrimStart('/') + "/").StartsWith(folder.Name.ToLower() + "/"))
             {
                 return true;
             }

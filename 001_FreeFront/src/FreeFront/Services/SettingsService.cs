@@ -49,7 +49,7 @@ public class SettingsService
                         Name = set.Attribute("name")?.Value ?? String.Empty,
                         Type = set.Attribute("type")?.Value ?? String.Empty,
                         Value = set.Value,
-                        ItsPublic = Convert.ToBoolean(set.Attribute("itspublic")?.Value ?? String.Empty),
+                        ItsPublic = Convert.ToBoolean(set.Attribute("itspublic")?.Value),
                         Options = set?.Attribute("options")?.Value ?? string.Empty
                     };
                     Settings.Add(newSetting);     //Инициализировали настройку

@@ -30,7 +30,7 @@ public class TelegramBotService
                     Console.WriteLine("Telegram. Необходимо указать получателей сообщений");
                     return;
                 }
-                foreach (var admin in IdAdmins.Split(';'))
+                foreach (var admin in IdAdmins.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     var chatMsgId = Convert.ToInt64(admin);
                     var message = await botClient.SendMessage(chatId: chatMsgId, text: text, parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);
@@ -47,6 +47,7 @@ public class TelegramBotService
     }
     public TelegramBotService()
     {
-        botClient = new TelegramBotClient(new TelegramBotClientOptions(botKey, SettingsService.GetValue("TGApiUrl")));
+        if (!string.IsNullOrEmpty(botKey))
+            botClient = new TelegramBotClient(new TelegramBotClientOptions(botKey, SettingsService.GetValue("TGApiUrl")));
     }
 }

@@ -100,6 +100,12 @@ namespace FreeFront.Areas.Api.Controllers
                     return StatusCode(400);
                 }
             }
+            if (person.BadPassCount > 0)
+            {
+                person.BadPassCount = 0;
+                db.Users.Update(person);
+                await db.SaveChangesAsync();
+            }
             await SignInUser(person);
             LogService.Add($"Пользователь выполнил вход", LogType.Info, person.Email);
             if (!string.IsNullOrEmpty(ReturnUrl) && Url.IsLocalUrl(ReturnUrl))
@@ -208,10 +214,16 @@ namespace FreeFront.Areas.Api.Controllers
                     string message =
                         $"Для подверждения адреса электронной почты на сайте {SettingsService.GetValue("GeneralName")} перейдите по ссылке: <a href=\"{url}\" target=\"_blank\">{url}</a> <p>Если Вы не регистрировались на сайте, то игнорируйте данное сообщение </p>";
                     bool sendEmail = await emailService.SendEmailAsync(email, subject, message);
+                    if (sendEmail == false)
+                    {
+                        AddMsg("Ошибка", "Во время отправки сообщения возникла ошибка.", "error");
+                    }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogService.Add("Ошибка при отправке письма подтверждения: " + ex.Message, LogType.Error, user.Email);
+                AddMsg("Ошибка", "Во время отправки сообщения возникла ошибка.", "error");
             }
             if (user.ItsEmailConfirmed)
             {
@@ -223,7 +235,7 @@ namespace FreeFront.Areas.Api.Controllers
                 return new OkObjectResult(AccountInfo);
             }
 
-            return new RedirectResult(model.ReturnUrl);
+            return new RedirectResult(Url.IsLocalUrl(model.ReturnUrl) ? model.ReturnUrl : "/");
         }
 
         /// <summary>
@@ -342,11 +354,15 @@ namespace FreeFront.Areas.Api.Controllers
                 string Message =
                     $"Ваш временный пароль на сайте {SettingsService.GetValue("GeneralName")}: {tempPassword}\r\n                                                  <p>Если Вы не регистрировались на сайте, то игнорируйте данное сообщение </p>\r\n                                                  <p>Вы можете использовать данный пароль для входа на сайт.<p>";
                 bool sendEmail = await emailService.SendEmailAsync(email, subject, Message);
+                if (sendEmail == false)
+                {
+                    return StatusCode(500, new ErrorMessage() { Message = "Во время отправки сообщения возникла ошибка." });
+                }
                 if (returnUrl == null)
                 {
                     return StatusCode(200);
                 }
-                return new RedirectResult(returnUrl);
+                return new RedirectResult(Url.IsLocalUrl(returnUrl) ? returnUrl : "/");
             }
             catch (Exception)
             {
@@ -383,7 +399,7 @@ namespace FreeFront.Areas.Api.Controllers
                     return StatusCode(404, new ErrorMessage { Message = "Пользователь не найден" });
                 }
 
-                return new RedirectResult(returnUrl);
+                return new RedirectResult(Url.IsLocalUrl(returnUrl) ? returnUrl : "/");
             }
             bool isPassCorrect = PasswordService.VerifyHashedPassword(user.PasswordHash, password);
             if (isPassCorrect == false)

@@ -314,7 +314,7 @@ namespace FreeFront.Areas.Api.Controllers
             }
             else
             {
-                model.ItsVerify = false;
+                model.ItsVerify = !itsVerify;
             }
 
 

@@ -285,7 +285,7 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 var fileUserWeight = db.FileUploads.AsNoTracking().Where(x => x.IdUser == user.Id).Sum(x => x.Length);
                 long mw = Convert.ToInt64(SettingsService.GetInt("MaxFilesWeight")) * 1024 * 1024;
-                if (fileUserWeight >= mw)
+                if (fileUserWeight + file.Length > mw)
                     return StatusCode(400, new ErrorMessage { Message = "Превышен лимит хранилища" });
             }
 
@@ -297,10 +297,15 @@ namespace FreeFront.Areas.Api.Controllers
                 Directory.CreateDirectory(path);
 
             var name = Path.GetFileName(file.FileName);
+            //Файлы, которые браузер исполняет как страницу сайта, не принимаем
+            string[] activeExtensions = [".html", ".htm", ".shtml", ".xhtml", ".xht", ".svg", ".svgz", ".xml", ".xsl", ".xslt", ".js", ".mjs"];
+            if (activeExtensions.Contains(Path.GetExtension(name).ToLower()))
+                return StatusCode(400, new ErrorMessage { Message = "Недопустимый тип файла" });
+
             var pathFileUpload = Path.Combine(path, name);
-            if (System.IO.File.Exists(pathFileUpload))
+            while (System.IO.File.Exists(pathFileUpload))
             {
-                name = DateTime.Now.Second.ToString() + "_" + Path.GetFileName(file.FileName);
+                name = DateTime.Now.Ticks.ToString() + "_" + Path.GetFileName(file.FileName);
                 pathFileUpload = Path.Combine(path, name);
             }
 

@@ -64,7 +64,7 @@ public class PluginsController(IWebHostEnvironment _env,
                 await file.CopyToAsync(fileStream).ConfigureAwait(false);
             }
 
-            System.IO.Compression.ZipFile.ExtractToDirectory(targetPath, SettingsService.GetContentPath);
+            System.IO.Compression.ZipFile.ExtractToDirectory(targetPath, SettingsService.GetContentPath, true);
             System.IO.File.Delete(targetPath);
 
             LogService.Add("Остановка приложения...", LogType.Info, "System");

@@ -39,7 +39,7 @@ namespace FreeFront.Areas.Api.Controllers
             var data = new List<PostPreviewViewModel>();
             var posts = await db.Posts
                 .AsNoTracking()
-                .Where(x => x.TypePost == type)
+                .Where(x => x.TypePost == type && x.ItsPublic == true && x.ItsVerify == true && x.ItsAuthorizeOnly == false)
                 .OrderByDescending(x => x.Id)
                 .Skip(skip)
                 .Take(take)
@@ -305,11 +305,12 @@ namespace FreeFront.Areas.Api.Controllers
                     {
                         Message = "Нужна авторизация"
                     });
-                else
+                else if (post.ItsPublic == false || post.ItsVerify == false)
                     return StatusCode(403, new ErrorMessage()
                     {
                         Message = "Доступ запрещен"
                     });
+                return new JsonResult(post);
             }
 
             if (user.ItsBlocked)
@@ -420,7 +421,7 @@ namespace FreeFront.Areas.Api.Controllers
 
             var sposts = await db.Posts
                 .AsNoTracking()
-                .Where(x => x.PostCategoryId == id)
+                .Where(x => x.PostCategoryId == id && x.ItsPublic == true && x.ItsVerify == true && x.ItsAuthorizeOnly == false)
                 .OrderByDescending(x => x.Id)
                 .Skip(skip)
                 .Take(take)
@@ -623,9 +624,14 @@ namespace FreeFront.Areas.Api.Controllers
                     Message = "Запись не найдена"
                 });
 
-                if (model.ItsSystemPage && model.Url != mpost.Url) return StatusCode(400, new ErrorMessage()
+                if (mpost.ItsSystemPage && model.Url != mpost.Url) return StatusCode(400, new ErrorMessage()
                 {
                     Message = "Нельзя менять URL системных страниц"
+                });
+
+                if (await db.Posts.AsNoTracking().AnyAsync(x => x.Url == model.Url && x.Id != model.Id)) return StatusCode(400, new ErrorMessage()
+                {
+                    Message = "Запись с данным URL уже существует"
                 });
 
 
@@ -637,7 +643,8 @@ namespace FreeFront.Areas.Api.Controllers
                     });
 
                     model.ItsVerify = false;
-
+                    model.UserId = mpost.UserId;
+                    model.ItsSystemPage = mpost.ItsSystemPage;
                 }
 
                 LogService.Add($"Пользователь редактировал пост: {mpost.Title}", LogType.Info, User.Identity.Name);
@@ -651,6 +658,12 @@ namespace FreeFront.Areas.Api.Controllers
                 {
                     Message = "Запись с данным URL уже существует"
                 });
+
+                model.UserId = user.Id;
+                if (User.IsInRole(UserRoles.author.ToString()))
+                {
+                    model.ItsVerify = false;
+                }
 
                 db.Posts.Add(model);
 
@@ -680,6 +693,11 @@ namespace FreeFront.Areas.Api.Controllers
             var posts = new List<PostPreviewViewModel>();
 
             var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(x => x.Email == User.Identity.Name);
+
+            if (user == null) return StatusCode(401, new ErrorMessage()
+            {
+                Message = "Пользователь не авторизован"
+            });
 
             stext = stext.ToLower();
 

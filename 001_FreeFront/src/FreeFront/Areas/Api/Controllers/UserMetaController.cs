@@ -302,7 +302,7 @@ namespace FreeFront.Areas.Api.Controllers
 		/// </summary>
 		/// <param name="id">идентификатор</param>
 		/// <returns></returns>
-		[HttpGet]
+		[HttpPost]
 		[Route("remove")]
 		[ProducesResponseType(200)]
 		[ProducesResponseType(typeof(Models.ErrorMessage), 400)]

@@ -90,8 +90,12 @@ public class UsersController : _MyController
             UserApp? user = await db.Users.AsNoTracking().Where(x => x.Id == model.Id).FirstOrDefaultAsync();
             if (user == null)
             {
-                return StatusCode(400, new ErrorMessage { Message = "Пользователь не найден" });
+                return StatusCode(404, new ErrorMessage { Message = "Пользователь не найден" });
             }
+            model.PasswordHash = string.IsNullOrEmpty(model.PasswordHash) || model.PasswordHash == user.PasswordHash ? user.PasswordHash : PasswordService.HashPassword(model.PasswordHash);
+            model.TemporaryPassword ??= user.TemporaryPassword;
+            model.EmailConfirmedKey ??= user.EmailConfirmedKey;
+            model.DateRegistered ??= user.DateRegistered;
             user = model;
             db.Users.Update(user);
             await db.SaveChangesAsync();
