@@ -14,7 +14,7 @@ namespace FreeFront.Middleware;
 public class StaticPagesMiddleware : IMiddleware
 {
     Stopwatch sw = new Stopwatch();
-    long consumedInMegabytes;
+    long consumedInKilobytes;
     private RegexOptions      regexOptions         = RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace;
     private int               maxIteration         = 10;
     int                       currentIteration     = 0;
@@ -23,7 +23,7 @@ public class StaticPagesMiddleware : IMiddleware
     List<string>              generateErrorList    = new List<string>();
 
 
-    public async Task InvokeAsync(HttpContext context, RequestDelegate _next)
+    public async Task InvokeAsync(HttpContext context, RequestDelegate next)
     {
         string path = context.Request.Path;
         
@@ -31,7 +31,7 @@ public class StaticPagesMiddleware : IMiddleware
 
         if (ItsNotTargetUrl(path))
         {
-            await _next.Invoke(context);
+            await next.Invoke(context);
         }
         else
         {
@@ -48,10 +48,8 @@ public class StaticPagesMiddleware : IMiddleware
                 currentThemePathFolder = Path.Combine(Environment.CurrentDirectory, "Themes", theme);    
             }
             
-            string content="";
             long heap_size_after;            
-            string contentTemp = await GeneratePage(context);
-            content = contentTemp;
+            string content = await GeneratePage(context);
             content = ReplaceSettings(content);
             content = CheckAuthorization(content, context);
             content = CleanContent(content);
@@ -59,7 +57,7 @@ public class StaticPagesMiddleware : IMiddleware
 
             sw.Stop();
             heap_size_after = GC.GetTotalMemory(false);
-            consumedInMegabytes = (heap_size_after - heap_size_before)/1024;
+            consumedInKilobytes = (heap_size_after - heap_size_before)/1024;
             
             content = ShowDebugInfo(content, context);          
 
@@ -205,8 +203,7 @@ public class StaticPagesMiddleware : IMiddleware
                 return string.Empty;
             }
 
-            string contentTemp = await File.ReadAllTextAsync(layoutPath);
-            content = contentTemp;
+            content = await File.ReadAllTextAsync(layoutPath);
             content = content.Replace("{body}", post.Content);
         }
         else
@@ -214,8 +211,7 @@ public class StaticPagesMiddleware : IMiddleware
             content = post.Content;
         }
         
-        string contentTemp2 = await ReplacePartials(content, partialsPath);
-        content = contentTemp2;
+        content = await ReplacePartials(content, partialsPath);
 
         content = content.Replace("{postid}", post.Id.ToString());
         content = content.Replace("{posttitle}", post.Title);
@@ -241,8 +237,7 @@ public class StaticPagesMiddleware : IMiddleware
 
             if (content.Contains("{partial " + partName + "}"))
             {
-                string contenttemp = content;
-                content = contenttemp.Replace("{partial " + partName + "}",
+                content = content.Replace("{partial " + partName + "}",
                     await File.ReadAllTextAsync(part));
             }
         }
@@ -250,8 +245,7 @@ public class StaticPagesMiddleware : IMiddleware
         currentIteration++;
         if (content.Contains("{partial ") && currentIteration < maxIteration)
         { 
-            string temp = await ReplacePartials(content, partialsPath);
-            return temp;
+            return await ReplacePartials(content, partialsPath);
         }
         
         currentIteration = 0;
@@ -393,7 +387,6 @@ public class StaticPagesMiddleware : IMiddleware
         
         string urlPath = context.Request.Path;
         string protocol = context.Request.Protocol;
-        string pathBase = context.Request.PathBase;
         
         content = content.Replace("{set global-url-path}", WebUtility.HtmlEncode(urlPath));
         content = content.Replace("{set global-url-protocol}", protocol);
@@ -429,7 +422,7 @@ public class StaticPagesMiddleware : IMiddleware
                                  $"<li>Версия приложения: {GVariables.Version}</li>" +
                                  $"<li>Запрашиваемый URL: {WebUtility.HtmlEncode(context.Request.Path.ToString())}</li>" +
                                  $"<li>Время генерации страницы: {sw.ElapsedMilliseconds} мсек.</li>" +
-                                 $"<li>Выделено памяти (Kb.): {consumedInMegabytes.ToString()}</li>" +
+                                 $"<li>Выделено памяти (Kb.): {consumedInKilobytes.ToString()}</li>" +
                                  $"<li>Всего выделено памяти (Kb.): {GC.GetTotalMemory(false)/1024}</li>" +
                                  $"<li>Ошибки генерации: {stringList}</li>" +
                                  $"</ul>" +
