@@ -96,12 +96,12 @@ public static class PasswordService
         }
 
         byte[] salt = RandomNumberGenerator.GetBytes(0x10);
-        byte[] buffer2 = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA512, 0x20);
-        byte[] dst = new byte[0x31];
-        dst[0] = 1;
-        Buffer.BlockCopy(salt, 0, dst, 1, 0x10);
-        Buffer.BlockCopy(buffer2, 0, dst, 0x11, 0x20);
-        return Convert.ToBase64String(dst);
+        byte[] subkey = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA512, 0x20);
+        byte[] outputBytes = new byte[0x31];
+        outputBytes[0] = 1;
+        Buffer.BlockCopy(salt, 0, outputBytes, 1, 0x10);
+        Buffer.BlockCopy(subkey, 0, outputBytes, 0x11, 0x20);
+        return Convert.ToBase64String(outputBytes);
     }
 
     /// <summary>
@@ -123,30 +123,30 @@ public static class PasswordService
             throw new ArgumentNullException(nameof(password));
         }
 
-        byte[] src = Convert.FromBase64String(hashedPassword);
-        if ((src.Length != 0x31) || (src[0] > 1))
+        byte[] decodedHashedPassword = Convert.FromBase64String(hashedPassword);
+        if ((decodedHashedPassword.Length != 0x31) || (decodedHashedPassword[0] > 1))
         {
             return false;
         }
 
         byte[] salt = new byte[0x10];
-        Buffer.BlockCopy(src, 1, salt, 0, 0x10);
-        byte[] buffer2 = new byte[0x20];
-        Buffer.BlockCopy(src, 0x11, buffer2, 0, 0x20);
-        byte[] buffer3;
-        if (src[0] == 1)
+        Buffer.BlockCopy(decodedHashedPassword, 1, salt, 0, 0x10);
+        byte[] expectedSubkey = new byte[0x20];
+        Buffer.BlockCopy(decodedHashedPassword, 0x11, expectedSubkey, 0, 0x20);
+        byte[] actualSubkey;
+        if (decodedHashedPassword[0] == 1)
         {
-            buffer3 = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA512, 0x20);
+            actualSubkey = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA512, 0x20);
         }
         else
         {
             //Хеш версии 0 (SHA-1, 1000 итераций), сохранённый ранее
-            using (Rfc2898DeriveBytes bytes = new Rfc2898DeriveBytes(password, salt, 0x3e8))
+            using (Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, salt, 0x3e8))
             {
-                buffer3 = bytes.GetBytes(0x20);
+                actualSubkey = deriveBytes.GetBytes(0x20);
             }
         }
 
-        return buffer2.SequenceEqual(buffer3);
+        return expectedSubkey.SequenceEqual(actualSubkey);
     }
 }
