@@ -52,21 +52,19 @@ namespace FreeFront.Areas.Api.Controllers
             if (!User.Identity.IsAuthenticated)
                 return StatusCode(401, new ErrorMessage { Message = "Ошибка авторизации" });
 
-            List<FileUpload> l = new List<FileUpload>();
+            List<FileUpload> files = new List<FileUpload>();
             if (sText == null)
             {
                 if (User.IsInRole(UserRoles.admin.ToString()) || User.IsInRole(UserRoles.moderator.ToString()))
                 {
-                    var q = await db.FileUploads.AsNoTracking().ToListAsync();
-                    l = q;
+                    files = await db.FileUploads.AsNoTracking().ToListAsync();
                 }
                 else
                 {
                     var user = await db.Users.AsNoTracking().Where(x => x.Email == User.Identity.Name).FirstOrDefaultAsync();
                     if (user != null)
                     {
-                        var q = await db.FileUploads.AsNoTracking().Where(x => x.IdUser == user.Id).ToListAsync();
-                        l = q;
+                        files = await db.FileUploads.AsNoTracking().Where(x => x.IdUser == user.Id).ToListAsync();
                     }
                     else
                         return StatusCode(401, new ErrorMessage { Message = "Пользователь не найден" });
@@ -76,26 +74,24 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 if (User.IsInRole(UserRoles.admin.ToString()) || User.IsInRole(UserRoles.moderator.ToString()))
                 {
-                    var q = await db.FileUploads.AsNoTracking().Where(x => x.Tags.Contains(sText)).ToListAsync();
-                    l = q;
+                    files = await db.FileUploads.AsNoTracking().Where(x => x.Tags.Contains(sText)).ToListAsync();
                 }
                 else
                 {
                     var user = await db.Users.AsNoTracking().Where(x => x.Email == User.Identity.Name).FirstOrDefaultAsync();
                     if (user != null)
                     {
-                        var q = await db.FileUploads
+                        files = await db.FileUploads
                             .AsNoTracking()
                             .Where(x => x.IdUser == user.Id)
                             .Where(x => x.Tags.Contains(sText))
                             .ToListAsync();
-                        l = q;
                     }
                     else
                         return StatusCode(401, new ErrorMessage { Message = "Пользователь не найден" });
                 }
             }
-            return new JsonResult(l);
+            return new JsonResult(files);
         }
 
         /// <summary>
@@ -115,23 +111,21 @@ namespace FreeFront.Areas.Api.Controllers
             FileUpload? model = null;
             if (User.IsInRole(UserRoles.admin.ToString()) || User.IsInRole(UserRoles.moderator.ToString()))
             {
-                var q = await db.FileUploads
+                model = await db.FileUploads
                     .AsNoTracking()
                     .Where(x => x.Id == id)
                     .FirstOrDefaultAsync();
-                model = q;
             }
             else
             {
                 var user = await db.Users.AsNoTracking().Where(x => x.Email == User.Identity.Name).FirstOrDefaultAsync();
                 if (user != null)
                 {
-                    var q = await db.FileUploads
+                    model = await db.FileUploads
                         .AsNoTracking()
                         .Where(x => x.IdUser == user.Id)
                         .Where(x => x.Id == id)
                         .FirstOrDefaultAsync();
-                    model = q;
                 }
                 else
                     return StatusCode(401, new ErrorMessage { Message = "Пользователь не найден" });
@@ -196,11 +190,11 @@ namespace FreeFront.Areas.Api.Controllers
 
             if (User.IsInRole(UserRoles.user.ToString()) || User.IsInRole(UserRoles.author.ToString()))
             {
-                var q = await db.FileUploads.AsNoTracking().Where(x => x.IdUser == user.Id).CountAsync();
-                return Ok(q);
+                var userFilesCount = await db.FileUploads.AsNoTracking().Where(x => x.IdUser == user.Id).CountAsync();
+                return Ok(userFilesCount);
             }
-            var qq = await db.FileUploads.AsNoTracking().CountAsync();
-            return Ok(qq);
+            var filesCount = await db.FileUploads.AsNoTracking().CountAsync();
+            return Ok(filesCount);
         }
 
         /// <summary>
@@ -284,8 +278,8 @@ namespace FreeFront.Areas.Api.Controllers
                 || User.IsInRole(UserRoles.moderator.ToString()))
             {
                 var fileUserWeight = db.FileUploads.AsNoTracking().Where(x => x.IdUser == user.Id).Sum(x => x.Length);
-                long mw = Convert.ToInt64(SettingsService.GetInt("MaxFilesWeight")) * 1024 * 1024;
-                if (fileUserWeight + file.Length > mw)
+                long maxFilesWeight = Convert.ToInt64(SettingsService.GetInt("MaxFilesWeight")) * 1024 * 1024;
+                if (fileUserWeight + file.Length > maxFilesWeight)
                     return StatusCode(400, new ErrorMessage { Message = "Превышен лимит хранилища" });
             }
 

@@ -45,13 +45,13 @@ namespace FreeFront.Areas.Api.Controllers
 			}
 			if (User.IsInRole(UserRoles.admin.ToString()))
 			{
-				List<FreeFront.Models.UserMeta> _ = await db.UsersMeta.AsNoTracking().Skip(skip).Take(take).ToListAsync();
-				return new JsonResult(_);
+				List<FreeFront.Models.UserMeta> usersMeta = await db.UsersMeta.AsNoTracking().Skip(skip).Take(take).ToListAsync();
+				return new JsonResult(usersMeta);
 			}
 			else
 			{
-				List<FreeFront.Models.UserMeta> _ = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id).Skip(skip).Take(take).ToListAsync();
-				return new JsonResult(_);
+				List<FreeFront.Models.UserMeta> usersMeta = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id).Skip(skip).Take(take).ToListAsync();
+				return new JsonResult(usersMeta);
 			}
 		}
 
@@ -118,13 +118,13 @@ namespace FreeFront.Areas.Api.Controllers
 			}
 			if (User.IsInRole(UserRoles.admin.ToString()))
 			{
-				int _ = await db.UsersMeta.AsNoTracking().CountAsync();
-				return Ok(_);
+				int count = await db.UsersMeta.AsNoTracking().CountAsync();
+				return Ok(count);
 			}
 			else
 			{
-				int _ = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id).CountAsync();
-				return Ok(_);
+				int count = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id).CountAsync();
+				return Ok(count);
 			}
 		}
 
@@ -141,8 +141,8 @@ namespace FreeFront.Areas.Api.Controllers
 		{
 			if (User.IsInRole(UserRoles.admin.ToString()))
 			{
-				List<FreeFront.Models.UserMeta> _ = await db.UsersMeta.AsNoTracking().OrderByDescending(x => x.Id).Take(take).ToListAsync();
-				return new JsonResult(_);
+				List<FreeFront.Models.UserMeta> usersMeta = await db.UsersMeta.AsNoTracking().OrderByDescending(x => x.Id).Take(take).ToListAsync();
+				return new JsonResult(usersMeta);
 			}
 			else
 			{
@@ -179,13 +179,13 @@ namespace FreeFront.Areas.Api.Controllers
 			}
 			if (User.IsInRole(UserRoles.admin.ToString()))
 			{
-				List<FreeFront.Models.UserMeta> _ = await db.UsersMeta.AsNoTracking().Where(x => x.Key == key).Skip(skip).Take(take).ToListAsync();
-				return new JsonResult(_);
+				List<FreeFront.Models.UserMeta> usersMeta = await db.UsersMeta.AsNoTracking().Where(x => x.Key == key).Skip(skip).Take(take).ToListAsync();
+				return new JsonResult(usersMeta);
 			}
 			else
 			{
-				List<FreeFront.Models.UserMeta> _ = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id && x.Key == key).Skip(skip).Take(take).ToListAsync();
-				return new JsonResult(_);
+				List<FreeFront.Models.UserMeta> usersMeta = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id && x.Key == key).Skip(skip).Take(take).ToListAsync();
+				return new JsonResult(usersMeta);
 			}
 		}
 
@@ -218,8 +218,8 @@ namespace FreeFront.Areas.Api.Controllers
 			}
 			if (User.IsInRole(UserRoles.admin.ToString()))
 			{
-				List<FreeFront.Models.UserMeta> _ = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == id).Skip(skip).Take(take).ToListAsync();
-				return new JsonResult(_);
+				List<FreeFront.Models.UserMeta> usersMeta = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == id).Skip(skip).Take(take).ToListAsync();
+				return new JsonResult(usersMeta);
 			}
 			return StatusCode(StatusCodes.Status401Unauthorized, new Models.ErrorMessage { Message = "Доступ только администраторам" });
 		}
@@ -282,8 +282,8 @@ namespace FreeFront.Areas.Api.Controllers
 			}
 			else
 			{
-				int _ = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id).CountAsync();
-				if (_ >= SettingsService.GetInt("SecurUserMetaCount"))
+				int count = await db.UsersMeta.AsNoTracking().Where(x => x.IdUser == user.Id).CountAsync();
+				if (count >= SettingsService.GetInt("SecurUserMetaCount"))
 				{
 					return StatusCode(StatusCodes.Status413RequestEntityTooLarge, new Models.ErrorMessage { Message = "Достигнуто ограничение на максимальное количество записей для одного пользователя" });
 				}
