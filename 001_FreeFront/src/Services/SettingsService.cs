@@ -80,7 +80,7 @@ public class SettingsService
     }
     public static bool GetBool(string key)
     {
-        return Convert.ToBoolean(GetValue(key)); ;
+        return Convert.ToBoolean(GetValue(key));
     }
 
     public static int GetInt(string key)

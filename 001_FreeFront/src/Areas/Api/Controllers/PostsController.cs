@@ -36,7 +36,6 @@ namespace FreeFront.Areas.Api.Controllers
         [ProducesResponseType(typeof(ErrorMessage), 404)]
         public async Task<IActionResult> Get(int type = 0, int take = 10, int skip = 0)
         {
-            var data = new List<PostPreviewViewModel>();
             var posts = await db.Posts
                 .AsNoTracking()
                 .Where(x => x.TypePost == type && x.ItsPublic == true && x.ItsVerify == true && x.ItsAuthorizeOnly == false)
@@ -66,8 +65,7 @@ namespace FreeFront.Areas.Api.Controllers
                     CommentsEnable = x.CommentsEnable,
                     PostCategoryId = x.PostCategoryId,
                 }).ToListAsync();
-            data = posts;
-            return new JsonResult(data);
+            return new JsonResult(posts);
         }
 
         [HttpGet]
@@ -369,9 +367,7 @@ namespace FreeFront.Areas.Api.Controllers
 
             if (User.IsInRole(UserRoles.admin.ToString()) || User.IsInRole(UserRoles.moderator.ToString()))
             {
-                var posts = new List<PostPreviewViewModel>();
-
-                var sposts = await db.Posts
+                var posts = await db.Posts
                     .AsNoTracking()
                     .Where(x => x.UserId == id)
                     .OrderByDescending(x => x.Id)
@@ -400,7 +396,6 @@ namespace FreeFront.Areas.Api.Controllers
                         CommentsEnable = x.CommentsEnable,
                         PostCategoryId = x.PostCategoryId,
                     }).ToListAsync();
-                posts = sposts;
                 return new JsonResult(posts);
             }
 
@@ -417,9 +412,7 @@ namespace FreeFront.Areas.Api.Controllers
         public async Task<IActionResult> GetByCategoryId(int id, int take = 10, int skip = 0)
         {
 
-            var posts = new List<PostPreviewViewModel>();
-
-            var sposts = await db.Posts
+            var posts = await db.Posts
                 .AsNoTracking()
                 .Where(x => x.PostCategoryId == id && x.ItsPublic == true && x.ItsVerify == true && x.ItsAuthorizeOnly == false)
                 .OrderByDescending(x => x.Id)
@@ -449,7 +442,6 @@ namespace FreeFront.Areas.Api.Controllers
                     PostCategoryId = x.PostCategoryId,
                 }).ToListAsync();
 
-            posts = sposts;
             return new JsonResult(posts);
         }
 
@@ -785,7 +777,7 @@ namespace FreeFront.Areas.Api.Controllers
                 return StatusCode(404, new ErrorMessage()
                 {
                     Message = "Совпадений не найдено!"
-                }); ;
+                });
             }
         }
 
@@ -842,7 +834,7 @@ namespace FreeFront.Areas.Api.Controllers
                 return StatusCode(404, new ErrorMessage()
                 {
                     Message = "Совпадений не найдено"
-                }); ;
+                });
             }
         }
     }
