@@ -25,7 +25,6 @@ namespace FreeFront.Attributes
 		public async void OnAuthorization(AuthorizationFilterContext context)
         {
 			IIdentity? user = context.HttpContext.User.Identity;
-			string? ipAddr = context.HttpContext.Connection.RemoteIpAddress?.ToString();
 
             if (user == null)
             {
@@ -34,12 +33,12 @@ namespace FreeFront.Attributes
 				return;
             }
 
-            using (var apb = new AppDbContext())
+            using (var db = new AppDbContext())
             {
-                var u = apb.Users.AsNoTracking().FirstOrDefault( x => x.Email == user.Name);
-				if (u != null)
+                var userApp = db.Users.AsNoTracking().FirstOrDefault( x => x.Email == user.Name);
+				if (userApp != null)
 				{
-					string roleUser = u.Role;
+					string roleUser = userApp.Role;
 
 					if (role.HasValue && roleUser != role.ToString())
 					{

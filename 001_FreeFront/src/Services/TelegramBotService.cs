@@ -33,7 +33,7 @@ public class TelegramBotService
                 foreach (var admin in IdAdmins.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     var chatMsgId = Convert.ToInt64(admin);
-                    var message = await botClient.SendMessage(chatId: chatMsgId, text: text, parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);
+                    await botClient.SendMessage(chatId: chatMsgId, text: text, parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);
                 }
                 return;
             }

@@ -49,10 +49,10 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 if (person.BadPassCount >= SettingsService.GetInt("SecurBadPassCount"))
                 {
-                    var dtmy = DateTime.Parse(person.DateBadPassBlocked);
-                    var diff = DateTime.Now - dtmy;
-                    int minset = SettingsService.GetInt("SecurBadPassBlockedTime");
-                    if (diff.TotalMinutes > minset)
+                    var dateBlocked = DateTime.Parse(person.DateBadPassBlocked);
+                    var diff = DateTime.Now - dateBlocked;
+                    int blockedMinutes = SettingsService.GetInt("SecurBadPassBlockedTime");
+                    if (diff.TotalMinutes > blockedMinutes)
                     {
                         LogService.Add($"Пользователь разблокирован по истечении времени.", LogType.Info, person.Email);
                         person.BadPassCount = 0;
@@ -251,7 +251,6 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 return Unauthorized(new ErrorMessage() { Message = "Пользователь не авторизован" });
             }
-            var name = User.Identity.Name;
             await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             LogService.Add($"Пользователь вышел из системы", LogType.Info, User.Identity.Name);
 
@@ -293,7 +292,6 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 return Unauthorized(new ErrorMessage() { Message = "Пользователь не авторизован" });
             }
-            var name = User.Identity.Name;
             await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             LogService.Add($"Пользователь вышел из системы", LogType.Info, User.Identity.Name);
 

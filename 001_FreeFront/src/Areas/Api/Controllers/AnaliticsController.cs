@@ -60,7 +60,7 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 var model = await db.ViewsUrl
                    .AsNoTracking()
-                   .Where(x => x.DateShort >= DateOnly.FromDateTime(DateTime.Parse(startDate.ToString()).Date) && x.DateShort <= DateOnly.FromDateTime(DateTime.Now))
+                   .Where(x => x.DateShort >= DateOnly.FromDateTime(startDate.Value) && x.DateShort <= DateOnly.FromDateTime(DateTime.Now))
                    .OrderByDescending(x => x.Views)
                    .ToListAsync();
                 return new JsonResult(model);
@@ -70,7 +70,7 @@ namespace FreeFront.Areas.Api.Controllers
             {
                 var model = await db.ViewsUrl
                    .AsNoTracking()
-                   .Where(x => x.DateShort >= DateOnly.FromDateTime(DateTime.Parse(startDate.ToString()).Date) && x.DateShort <= DateOnly.FromDateTime(DateTime.Parse(stopDate.ToString()).Date))
+                   .Where(x => x.DateShort >= DateOnly.FromDateTime(startDate.Value) && x.DateShort <= stopDate.Value)
                    .OrderByDescending(x => x.Views)
                    .ToListAsync();
                 return new JsonResult(model);
